@@ -479,7 +479,7 @@ namespace KGSpeechApi
         /// <param name="size"></param>
         public static void PlayAudioBuffer(IntPtr buffer, int size)
         {
-            if (buffer != IntPtr.Zero || size > 2)
+            if (buffer != IntPtr.Zero && size > 2)
             {
                 Debug.Log("PlayAudioBuffer in size=" + size);
                 // The native player receives the data before the Java side is told to start
