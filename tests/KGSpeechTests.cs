@@ -16,6 +16,9 @@ public class KGSpeechTests
     private static readonly KGSpeechCallBack m_callBack = Start();
     private readonly List<string> m_records = new List<string>();
 
+    [DllImport("KGAudio")]
+    private static extern void PutEncodeData(byte[] buffer, int size);
+
     private static KGSpeechCallBack Start()
     {
         KGSpeechCallBack callBack = KGSpeechCallBack.CreateSDKManager();
@@ -91,8 +94,11 @@ public class KGSpeechTests
         Send("MODULE_RECORD_AUDIO_END", "100");
         Send("MODULE_RECORD_AUDIO_END", "100");
         Send("MODULE_XF_GET_TEXT", "after");
+        PutEncodeData(new byte[0], 0);
+        Send("MODULE_RECORD_AUDIO_END", "0");
+        Send("MODULE_XF_GET_TEXT", "silent");
         Assert.Equal(new[] { "True|msg|" + voice + "|100", "True|...|" + voice + "|100", "False|||0",
-            "True|before|" + voice + "|100", "True|after|" + voice + "|100" }, m_records);
+            "True|before|" + voice + "|100", "True|after|" + voice + "|100", "True|silent||0" }, m_records);
     }
 
     [Fact]

@@ -86,7 +86,7 @@ public class KGSpeechCallBack : MonoBehaviour
             case "MODULE_ON_LEXICON_UPDATE_RESULT":
                 {
                     var data = json["data"] as string;
-                    Log.Info(string.Format("MODULE_ON_LEXICON_UPDATE_RESULT:{0}", data));
+                    Log.Info("MODULE_ON_LEXICON_UPDATE_RESULT:{0}", data);
                 }
                 break;
             case "MODULE_XF_GET_TEXT":
@@ -121,7 +121,9 @@ public class KGSpeechCallBack : MonoBehaviour
                     IntPtr buffer = KGSpeechApi.instance.GetEncodeData();
                     int len = KGSpeechApi.instance.GetEncodeDataLen();
                     byte[] bytes = new byte[len];
-                    System.Runtime.InteropServices.Marshal.Copy(buffer, bytes, 0, len);
+                    // With nothing encoded the buffer is IntPtr.Zero, and the audio stays empty.
+                    if (buffer != IntPtr.Zero)
+                        System.Runtime.InteropServices.Marshal.Copy(buffer, bytes, 0, len);
                     // The buffer was allocated with AllocHGlobal and is owned here, so it is freed
                     // once copied.
                     if (buffer != IntPtr.Zero)
