@@ -121,13 +121,11 @@ public class KGSpeechCallBack : MonoBehaviour
                     IntPtr buffer = KGSpeechApi.instance.GetEncodeData();
                     int len = KGSpeechApi.instance.GetEncodeDataLen();
                     byte[] bytes = new byte[len];
-                    // With nothing encoded the buffer is IntPtr.Zero, and the audio stays empty.
-                    if (buffer != IntPtr.Zero)
-                        System.Runtime.InteropServices.Marshal.Copy(buffer, bytes, 0, len);
                     // The buffer was allocated with AllocHGlobal and is owned here, so it is freed
-                    // once copied.
+                    // once copied. With nothing encoded it is IntPtr.Zero, and the audio stays empty.
                     if (buffer != IntPtr.Zero)
                     {
+                        System.Runtime.InteropServices.Marshal.Copy(buffer, bytes, 0, len);
                         KGSpeechApi.instance.FreeEncodeData(buffer);
                     }
                     // The encoded audio is passed to the game as a Base64 string.
