@@ -129,8 +129,7 @@ public class KGSpeechCallBack : MonoBehaviour
                         KGSpeechApi.instance.FreeEncodeData(buffer);
                     }
                     // The encoded audio is passed to the game as a Base64 string.
-                    string voiceStr = Convert.ToBase64String(bytes);
-                    m_voiceStr = voiceStr;
+                    m_voiceStr = Convert.ToBase64String(bytes);
                     // long.Parse throws if "data" is missing or not a whole number.
                     m_voiceMs = long.Parse(lenstr);
                     m_isRecordingEnd = true;
