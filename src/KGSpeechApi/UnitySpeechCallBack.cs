@@ -435,7 +435,7 @@ namespace KGSpeechApi
         /// </summary>
         public static IntPtr GetEncodeData()
         {
-            Debug.Log(string.Format("GetEncodeData, begin"));
+            Debug.Log("GetEncodeData, begin");
             // The length is stored for GetEncodeDataLen. When nothing is encoded, this returns
             // IntPtr.Zero and the length stays 0.
             m_nEncodeBufferLen = GetEncodeDataLength();
@@ -444,12 +444,12 @@ namespace KGSpeechApi
                 Debug.Log(string.Format("GetEncodeData nLen = {0}", m_nEncodeBufferLen));
                 // The caller owns this buffer and must release it with FreeEncodeData.
                 IntPtr pBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(m_nEncodeBufferLen);
-                Debug.Log(string.Format("GetEncodeData, ReadEncodeData"));
+                Debug.Log("GetEncodeData, ReadEncodeData");
                 int nRead = ReadEncodeData(pBuffer, m_nEncodeBufferLen);
                 Debug.Log(string.Format("GetEncodeData nRead = {0}", nRead));
                 return pBuffer;
             }
-            return System.IntPtr.Zero;
+            return IntPtr.Zero;
         }
 
         /// <summary>
